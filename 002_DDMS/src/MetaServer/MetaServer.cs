@@ -1,0 +1,295 @@
+using DDMS;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ServiceModel;
+using BerserkDB;
+
+namespace MetaServer
+{
+    /// <summary>
+    /// Sends each call to every node in nodes and blocks the calling thread until all nodes have
+    /// answered. Only AddObject contacts a single node.
+    /// </summary>
+    public class MetaServer : IDDMS
+    {
+        readonly List<IDDMS> nodes;
+        int writeTo = 0;
+        public List<string> nodesAddresses;
+
+        public MetaServer(string serverIP, int port)
+        {
+            nodes = new List<IDDMS>();
+            ChannelFactory<IDDMS> channelFactory = new ChannelFactory<IDDMS>(new BasicHttpBinding());
+            // The node endpoint is the given host and port with the /DDMS path, over a plain
+            // BasicHttpBinding.
+            nodes.Add(channelFactory.CreateChannel(new EndpointAddress(String.Format("http://{0}:{1}/DDMS",serverIP,port))));
+            // This is the stored address of the same node, without the /DDMS path.
+            nodesAddresses = new List<string>() { String.Format("http://{0}:{1}", serverIP, port) };
+        }
+
+        public JSONObject? Select(long ID)
+        {
+            List<Worker> sayHelloWorker = new List<Worker>();
+
+            for (int i = 0; i < nodes.Count; i++)
+                sayHelloWorker.Add(new Worker());
+
+            // The node's own channel is passed as the async state. Worker casts it back to call
+            // the matching End method on the same node.
+            for (int i = 0; i < nodes.Count; i++)
+                nodes[i].BeginSelect(ID, sayHelloWorker[i].EndSelect, nodes[i]);
+
+            int finished_works = 0;
+            JSONObject? response = null;
+
+            // The count restarts at zero on each pass, so the loop ends only when every worker's
+            // callback has set hasReturned. It spins without sleeping.
+            while (finished_works < nodes.Count)
+            {
+                finished_works = 0;
+                foreach (Worker w in sayHelloWorker)
+                {
+                    if (w.hasReturned)
+                    {
+                        finished_works++;
+                        // A null answer never replaces an earlier one. When several nodes return
+                        // an object, the worker that comes last in list order wins.
+                        if (w.Data != null)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
+                            response = (JSONObject?)w.Data;
+
+                    }
+                }
+            }
+
+            return response;
+        }
+
+        public List<JSONObject> SelectByType(string type)
+        {
+            List<Worker> sayHelloWorker = new List<Worker>();
+
+            for (int i = 0; i < nodes.Count; i++)
+                sayHelloWorker.Add(new Worker());
+
+            for (int i = 0; i < nodes.Count; i++)
+                nodes[i].BeginSelectByType(type, sayHelloWorker[i].EndSelectByType, nodes[i]);
+
+            int finished_works = 0;
+            List<JSONObject> response = new List<JSONObject>();
+
+            while (finished_works < nodes.Count)
+            {
+                finished_works = 0;
+                foreach (Worker w in sayHelloWorker)
+                {
+                    if (w.hasReturned)
+                    {
+                        finished_works++;
+                    }
+                }
+            }
+
+            // The lists are merged only after every worker has returned, so no Data is read while
+            // its callback may still be writing it. Results are joined in node order, and
+            // duplicates across nodes are kept.
+            foreach (Worker w in sayHelloWorker)
+            {
+                if (w.Data != null)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
+                    response.AddRange((List<JSONObject>)w.Data);
+            }
+
+            return response;
+        }
+
+        public List<JSONObject> SelectByValue(string type, string field, object value)
+        {
+            List<Worker> sayHelloWorker = new List<Worker>();
+
+            for (int i = 0; i < nodes.Count; i++)
+                sayHelloWorker.Add(new Worker());
+
+            for (int i = 0; i < nodes.Count; i++)
+                nodes[i].BeginSelectByValue(type, field, value, sayHelloWorker[i].EndSelectByValue, nodes[i]);
+
+            int finished_works = 0;
+            List<JSONObject> response = new List<JSONObject>();
+
+            while (finished_works < nodes.Count)
+            {
+                finished_works = 0;
+                foreach (Worker w in sayHelloWorker)
+                {
+                    if (w.hasReturned)
+                    {
+                        finished_works++;
+                    }
+                }
+            }
+
+            foreach (Worker w in sayHelloWorker)
+            {
+                if (w.Data != null)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
+                    response.AddRange((List<JSONObject>)w.Data);
+            }
+
+            return response;
+        }
+
+        public long? AddObject(object data)
+        {
+            Worker replicationTester;
+
+            // writeTo cycles through the nodes. With 3 nodes, inserts go to 0, 1, 2, 0, and so on.
+            // The reset runs before indexing because writeTo equals nodes.Count after the last
+            // node was used.
+            if (writeTo == nodes.Count)
+                writeTo = 0;
+
+            replicationTester = new Worker();
+            nodes[writeTo].BeginAddObject(data, replicationTester.EndAddObject, nodes[writeTo]);
+
+            while(!replicationTester.hasReturned)
+            {
+            }
+
+            // The counter moves on only after the chosen node has answered, so each insert is sent
+            // to exactly one node.
+            writeTo++;
+
+            // This is null when that node's EndAddObject returned null.
+            return (long?)replicationTester.Data;
+        }
+
+        public bool DeleteObject(long ID)
+        {
+            List<Worker> sayHelloWorker = new List<Worker>();
+            
+            for (int i = 0; i < nodes.Count; i++)
+                sayHelloWorker.Add(new Worker());
+
+            for (int i = 0; i < nodes.Count; i++)
+                nodes[i].BeginDeleteObject(ID, sayHelloWorker[i].EndDeleteObject, nodes[i]);
+
+            int finished_works = 0;
+            bool response = false;
+
+            while(finished_works < nodes.Count)
+            {
+                finished_works = 0;
+                foreach (Worker w in sayHelloWorker)
+                {
+                    if (w.hasReturned)
+                    {
+                        finished_works++;
+                        // This becomes true once any node returns non-null Data. It never goes
+                        // back to false.
+                        if (w.Data != null)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
+                            response = true;
+
+                    }
+                }
+            }
+
+            return response;
+        }
+
+        public bool Set(long ID, object data)
+        {
+            List<Worker> sayHelloWorker = new List<Worker>();
+
+            for (int i = 0; i < nodes.Count; i++)
+                sayHelloWorker.Add(new Worker());
+
+            for (int i = 0; i < nodes.Count; i++)
+                nodes[i].BeginSet(ID, data, sayHelloWorker[i].EndSet, nodes[i]);
+
+            int finished_works = 0;
+            bool response = false;
+
+            while (finished_works < nodes.Count)
+            {
+                finished_works = 0;
+                foreach (Worker w in sayHelloWorker)
+                {
+                    if (w.hasReturned)
+                    {
+                        finished_works++;
+                        if (w.Data != null)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
+                            response = true;
+
+                    }
+                }
+            }
+
+            return response;
+        }
+    }
+
+    /// <summary>
+    /// Holds one node's answer for one call. A new instance is created per node per call, and the
+    /// instance is never reused.
+    /// </summary>
+    class Worker
+    {
+        public object Data;
+        /// <summary>
+        /// This is volatile so the polling loops on the calling thread see the flag set on the WCF
+        /// callback thread. Every End method writes Data before setting the flag.
+        /// </summary>
+        public volatile bool hasReturned;
+        public void EndSelect(IAsyncResult ar)
+        {
+            Data = ((IDDMS)ar.AsyncState).EndSelect(ar);
+            hasReturned = true;
+        }
+
+        public void EndSelectByType(IAsyncResult ar)
+        {
+            Data = ((IDDMS)ar.AsyncState).EndSelectByType(ar);
+            hasReturned = true;
+        }
+
+        public void EndSelectByValue(IAsyncResult ar)
+        {
+            Data = ((IDDMS)ar.AsyncState).EndSelectByValue(ar);
+            hasReturned = true;
+        }
+
+        public void EndAddObject(IAsyncResult ar)
+        {
+            Data = ((IDDMS)ar.AsyncState).EndAddObject(ar);
+            hasReturned = true;
+        }
+
+        public void EndDeleteObject(IAsyncResult ar)
+        {
+            Data = ((IDDMS)ar.AsyncState).EndDeleteObject(ar);
+            hasReturned = true;
+        }
+
+        public void EndSet(IAsyncResult ar)
+        {
+            Data = ((IDDMS)ar.AsyncState).EndSet(ar);
+            hasReturned = true;
+        }
+
+        public void EndAddLink(IAsyncResult ar)
+        {
+            Data = ((IDDMS)ar.AsyncState).EndAddLink(ar);
+            hasReturned = true;
+        }
+
+        public void EndDeleteLink(IAsyncResult ar)
+        {
+            Data = ((IDDMS)ar.AsyncState).EndDeleteLink(ar);
+            hasReturned = true;
+        }
+
+        public void EndSelectSourceObjectByLinkType(IAsyncResult ar)
+        {
+            Data = ((IDDMS)ar.AsyncState).EndSelectSourceObjectByLinkType(ar);
+            hasReturned = true;
+        }
+    }
+}

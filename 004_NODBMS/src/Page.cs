@@ -1,0 +1,132 @@
+using Newtonsoft.Json;
+using System.Collections.Generic;
+using System;
+using System.IO;
+using System.IO.Packaging;
+
+namespace NODBMS
+{
+    /// <summary>
+    /// One compressed page file; Contain lists live IDs and Dead lists IDs to skip on load.
+    /// </summary>
+    public class Page
+    {
+        [JsonProperty("FN")]
+        public String FileName;
+  
+        public double Prob;//total
+        [JsonProperty("CNT")]
+        public List<long> Contain=new List<long>();//ID
+        [JsonProperty("D")]
+        public List<long> Dead = new List<long>();//ID
+        /// <summary>
+        /// Writes the file at construction; an empty list gives Prob NaN from 0/0.
+        /// </summary>
+        public Page(string FileName, List<InternalObject> lo)
+        {
+            this.FileName = FileName;
+            double temp = 0;
+            foreach(InternalObject o in lo)
+            {
+                
+                temp += o.Prob;
+                this.Contain.Add(o.ID);
+            }
+            Prob = (temp / (this.Contain.Count));
+            SavePageData(lo);
+        }
+        public Page()
+        {
+        }
+        /// <summary>
+        /// Adjusts the average for one fewer object; the result also subtracts 1, and with one
+        /// object the divisor is zero.
+        /// </summary>
+        public void Delete(InternalObject o)
+        {
+            this.Prob = ((this.Prob*Contain.Count-o.Prob)/(Contain.Count))-1;
+            this.Contain.Remove(o.ID);
+            this.Dead.Add(o.ID);
+        }
+
+
+
+        /// <summary>
+        /// Refreshes each object's Prob and JSON payload before writing, so saved Prob and SD match
+        /// Data.
+        /// </summary>
+        void SavePageData(List<InternalObject> iData)
+        {
+            for (int i = 0; i < iData.Count; i++)
+            {
+                InternalObject t = iData[i];
+                t.UpdataProb();
+                t.SerializedData = Newtonsoft.Json.JsonConvert.SerializeObject(t.Data);
+                iData[i] = t;
+            }
+            StreamWriter sw = null;
+            var sb = new System.Text.StringBuilder();
+            var sw2 = new StringWriter(sb);
+            var serializer = new JsonSerializer();
+            Package package;
+
+            package = Package.Open(FileName, FileMode.Create);
+            Uri data = new Uri("/page.txt", UriKind.Relative);
+            PackagePart part = package.CreatePart(data, "text/plain", CompressionOption.Normal);
+            sw = new StreamWriter(part.GetStream());
+            serializer.Serialize(sw2, iData);
+            
+            sw.WriteLine(sb.ToString());
+            sw.Dispose();
+            iData = null;
+            package.Close();
+            GC.Collect();
+        }
+        public List<InternalObject> LoadPageData() 
+        {
+            StreamReader sr = null;
+            Package package;
+            PackagePart part = null;
+            package = Package.Open(FileName);
+            Uri data = new Uri("/page.txt", UriKind.Relative);
+            part = package.GetPart(data);
+            sr = new StreamReader(part.GetStream());
+            var ReadString = sr.ReadToEnd();
+            sr.Dispose();
+            List<InternalObject> ro = (List<InternalObject>)Newtonsoft.Json.JsonConvert.DeserializeObject(ReadString, typeof(List<InternalObject>));
+            package.Close();
+            // Dead IDs are dropped; the index steps back after RemoveAt so the next entry is not
+            // skipped.
+            for(int i =0; i<ro.Count;i++)
+            {
+                InternalObject io = ro[i];
+                if (Dead.Contains(io.ID))
+                {
+                    ro.RemoveAt(i);
+                    i--;
+                }
+                else
+                {
+                // Type.GetType returns null for names it cannot find, so Data is then deserialized
+                // untyped.
+                Type t = System.Type.GetType(io.dataType);
+                
+                // Assigning Data sets isChanged, so every loaded object counts as changed and gets
+                // rewritten on eviction.
+                io.Data = Newtonsoft.Json.JsonConvert.DeserializeObject(io.SerializedData, t);
+                ro[i] = io;
+                }
+
+            }
+
+            
+            // Contain is cleared once loaded, so the average in Delete no longer matches the file.
+            Contain.Clear();
+            GC.Collect();
+            return ro;
+
+
+
+        }
+    }
+}
