@@ -182,9 +182,9 @@ namespace MetaServer
                     if (w.hasReturned)
                     {
                         finished_works++;
-                        // This becomes true once any node returns non-null Data. It never goes
-                        // back to false.
-                        if (w.Data != null)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
+                        // This becomes true once any node answers true. It never goes back to
+                        // false.
+                        if ((bool)w.Data)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
                             response = true;
 
                     }
@@ -215,7 +215,7 @@ namespace MetaServer
                     if (w.hasReturned)
                     {
                         finished_works++;
-                        if (w.Data != null)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
+                        if ((bool)w.Data)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
                             response = true;
 
                     }
@@ -224,6 +224,74 @@ namespace MetaServer
 
             return response;
         }
+
+        public bool AddLink(long from, long to, long type)
+        {
+            List<Worker> workers = nodes.Select(n => new Worker()).ToList();
+            for (int i = 0; i < nodes.Count; i++)
+                nodes[i].BeginAddLink(from, to, type, workers[i].EndAddLink, nodes[i]);
+            return AnyTrue(workers);
+        }
+
+        public bool DeleteLink(long from, long to, long type)
+        {
+            List<Worker> workers = nodes.Select(n => new Worker()).ToList();
+            for (int i = 0; i < nodes.Count; i++)
+                nodes[i].BeginDeleteLink(from, to, type, workers[i].EndDeleteLink, nodes[i]);
+            return AnyTrue(workers);
+        }
+
+        public List<JSONObject> SelectSourceObjectByLinkType(long type)
+        {
+            List<Worker> workers = nodes.Select(n => new Worker()).ToList();
+            for (int i = 0; i < nodes.Count; i++)
+                nodes[i].BeginSelectSourceObjectByLinkType(type, workers[i].EndSelectSourceObjectByLinkType, nodes[i]);
+            return Joined(workers);
+        }
+
+        /// <summary>
+        /// Waits, as DeleteObject does, until every node has answered; true when some node
+        /// answered true.
+        /// </summary>
+        static bool AnyTrue(List<Worker> workers)
+        {
+            while (workers.Any(w => !w.hasReturned))
+            {
+            }
+            return workers.Any(w => (bool)w.Data);
+        }
+
+        /// <summary>
+        /// Waits, as SelectByType does, until every node has answered; the lists are joined in node
+        /// order.
+        /// </summary>
+        static List<JSONObject> Joined(List<Worker> workers)
+        {
+            while (workers.Any(w => !w.hasReturned))
+            {
+            }
+            return workers.Where(w => w.Data != null).SelectMany(w => (List<JSONObject>)w.Data).ToList();
+        }
+
+        // Each Begin runs the synchronous method above and returns its answer already completed.
+        public IAsyncResult BeginSelect(long ID, AsyncCallback cb, Object state) { return new CompletedAsyncResult<JSONObject?>(Select(ID), cb, state); }
+        public JSONObject? EndSelect(IAsyncResult ar) { return CompletedAsyncResult<JSONObject?>.End(ar); }
+        public IAsyncResult BeginSelectByType(string type, AsyncCallback cb, Object state) { return new CompletedAsyncResult<List<JSONObject>>(SelectByType(type), cb, state); }
+        public List<JSONObject> EndSelectByType(IAsyncResult ar) { return CompletedAsyncResult<List<JSONObject>>.End(ar); }
+        public IAsyncResult BeginSelectByValue(string type, string field, object value, AsyncCallback cb, Object state) { return new CompletedAsyncResult<List<JSONObject>>(SelectByValue(type, field, value), cb, state); }
+        public List<JSONObject> EndSelectByValue(IAsyncResult ar) { return CompletedAsyncResult<List<JSONObject>>.End(ar); }
+        public IAsyncResult BeginAddObject(object data, AsyncCallback cb, Object state) { return new CompletedAsyncResult<long?>(AddObject(data), cb, state); }
+        public long? EndAddObject(IAsyncResult ar) { return CompletedAsyncResult<long?>.End(ar); }
+        public IAsyncResult BeginDeleteObject(long ID, AsyncCallback cb, Object state) { return new CompletedAsyncResult<bool>(DeleteObject(ID), cb, state); }
+        public bool EndDeleteObject(IAsyncResult ar) { return CompletedAsyncResult<bool>.End(ar); }
+        public IAsyncResult BeginSet(long ID, object data, AsyncCallback cb, Object state) { return new CompletedAsyncResult<bool>(Set(ID, data), cb, state); }
+        public bool EndSet(IAsyncResult ar) { return CompletedAsyncResult<bool>.End(ar); }
+        public IAsyncResult BeginAddLink(long from, long to, long type, AsyncCallback cb, Object state) { return new CompletedAsyncResult<bool>(AddLink(from, to, type), cb, state); }
+        public bool EndAddLink(IAsyncResult ar) { return CompletedAsyncResult<bool>.End(ar); }
+        public IAsyncResult BeginDeleteLink(long from, long to, long type, AsyncCallback cb, Object state) { return new CompletedAsyncResult<bool>(DeleteLink(from, to, type), cb, state); }
+        public bool EndDeleteLink(IAsyncResult ar) { return CompletedAsyncResult<bool>.End(ar); }
+        public IAsyncResult BeginSelectSourceObjectByLinkType(long type, AsyncCallback cb, Object state) { return new CompletedAsyncResult<List<JSONObject>>(SelectSourceObjectByLinkType(type), cb, state); }
+        public List<JSONObject> EndSelectSourceObjectByLinkType(IAsyncResult ar) { return CompletedAsyncResult<List<JSONObject>>.End(ar); }
     }
 
     /// <summary>
