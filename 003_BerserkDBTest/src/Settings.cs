@@ -50,6 +50,9 @@ namespace BerserkDBTest
             //object selecting
             MyClass dataaa = query2.Select(id).Data as MyClass,
                 dataaa2 = query2.Select(id2).Data as MyClass;
+
+            Console.WriteLine("First reread object: {0}", dataaa.Name + ", " + dataaa.Data);
+            Console.WriteLine("Second reread object: {0}", dataaa2.Name + ", " + dataaa2.Data);
         }
     }
 }
