@@ -119,9 +119,10 @@ public class IndexingManager
                string name = field.Name;
 
                // Each field gets one index object that maps the value's hash code to a list of
-               // IDs. The list is changed in place and never reassigned to Data, so isChanged
-               // stays false.
+               // IDs. The list is changed in place and never reassigned to Data, so isChanged is
+               // set here for Dispose to write the object again.
                InternalObject io = SysData.GetObject(ObyFields[type][name]);
+               io.isChanged = true;
                // A null field value throws here, because GetHashCode is called on it.
                int hash = value.GetHashCode();
                Dictionary<int, List<long>> data = (Dictionary<int, List<long>>)io.Data;
@@ -187,6 +188,7 @@ public class IndexingManager
             string name = field.Name;
 
             InternalObject io = SysData.GetObject(ObyFields[type][name]);
+            io.isChanged = true;
             int hash = value.GetHashCode();
             Dictionary<int, List<long>> data = (Dictionary<int, List<long>>)io.Data;
             // The hash bucket is left in the map even when it becomes empty. An empty list is

@@ -47,6 +47,16 @@ namespace BerserkDB
         }
         public void Dispose()
         {
+            // Loaded objects that changed after their page was written go to a new page, and the
+            // old copy is marked dead, as FreeSomeMemory does for the objects it evicts.
+            foreach (OHandler oh in MetaData1.Values)
+            {
+                if (oh.isLoaded && oh.o.isChanged && MetaData2.ContainsKey(oh.pkey))
+                {
+                    MetaData2[oh.pkey].Dead.Add(oh.o.ID);
+                    WriteBuffer.Add(oh.o);
+                }
+            }
             Commit();
             SaveMetaData();
         }
@@ -102,15 +112,17 @@ namespace BerserkDB
             long index = helper.pkey;
             if (MetaData2.ContainsKey(index))
             {
+                // The page entry stays for the other objects in it; the page's Dead list makes
+                // LoadPageData skip this one.
                 MetaData2[index].Delete(helper.o);
-                // The whole page entry is removed on the first delete. Other objects whose pkey
-                // points to that page can then no longer be reloaded.
-                MetaData2.Remove(index);
             }
             else
             {
                 WriteBuffer.Remove(helper.o);
             }
+            // A deleted object leaves Prob too, so FreeSomeMemory never picks it.
+            foreach (List<InternalObject> lo in Prob.Values)
+                lo.Remove(helper.o);
             MetaData1.Remove(o);
         }
         public InternalObject GetObject(long ID)

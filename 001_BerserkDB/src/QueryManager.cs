@@ -42,7 +42,9 @@ if (IndexEnabled)
         {
             List<ExternalObject> LEO = new List<ExternalObject>();
             List<long> LID = IM.GetIDbyType(type);
-            // GetIDbyType returns null for an unknown type, and foreach then throws.
+            // GetIDbyType returns null for an unknown type, which gives the empty list.
+            if (LID == null)
+                return LEO;
             foreach (long ID in LID)
                 LEO.Add(new ExternalObject(OM.GetObject(ID)));
             return LEO;
@@ -53,8 +55,9 @@ if (IndexEnabled)
 
             List<ExternalObject> LEO = new List<ExternalObject>();
             List<long> LID = IM.GetIDbyField(type, field, value);
-            // GetIDbyField returns null when nothing matches, so this throws instead of returning
-            // an empty list.
+            // GetIDbyField returns null when nothing matches, which gives the empty list.
+            if (LID == null)
+                return LEO;
             foreach (long ID in LID)
                 LEO.Add(new ExternalObject(OM.GetObject(ID)));
             return LEO;
@@ -69,6 +72,8 @@ if (IndexEnabled)
         {
             List<JSONObject> LEO = new List<JSONObject>();
             List<long> LID = IM.GetIDbyType(type);
+            if (LID == null)
+                return LEO;
             foreach (long ID in LID)
                 LEO.Add(new JSONObject(OM.GetObject(ID)));
             return LEO;
@@ -78,6 +83,8 @@ if (IndexEnabled)
         {
             List<JSONObject> LEO = new List<JSONObject>();
             List<long> LID = IM.GetIDbyField(type, field, value);
+            if (LID == null)
+                return LEO;
             foreach (long ID in LID)
                 LEO.Add(new JSONObject(OM.GetObject(ID)));
             return LEO;
