@@ -23,11 +23,12 @@ namespace Tests
 
     /// <summary>
     /// Hosts the node as NodeHostSample's Main does, for the tests of the "node" collection, which
-    /// run one at a time. The node's store goes to the working folder, so that is a new one.
+    /// run one at a time. The node's store goes to the working folder, so that is a new one; what
+    /// the node's finalizer writes at exit lands in the test project's folder, which git ignores.
     /// </summary>
     public class NodeHost : IDisposable
     {
-        ServiceHost serviceHost;
+        readonly ServiceHost serviceHost;
 
         public NodeHost()
         {
@@ -40,11 +41,6 @@ namespace Tests
         public void Dispose()
         {
             serviceHost.Close();
-            // The node writes its store in its finalizer: run that while the working folder is
-            // still the node's.
-            serviceHost = null;
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
         }
     }
 
