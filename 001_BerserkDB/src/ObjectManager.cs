@@ -47,8 +47,8 @@ namespace BerserkDB
         }
         public void Dispose()
         {
-            // Loaded objects that changed after their page was written go to a new page, and the
-            // old copy is marked dead, as FreeSomeMemory does for the objects it evicts.
+            // Loaded, changed objects that are already in a page go to a new page, and the old
+            // copy is marked dead, as FreeSomeMemory does for the objects it evicts.
             foreach (OHandler oh in MetaData1.Values)
             {
                 if (oh.isLoaded && oh.o.isChanged && MetaData2.ContainsKey(oh.pkey))

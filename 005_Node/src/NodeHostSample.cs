@@ -77,7 +77,8 @@ namespace Node
             } catch {
                 return false;
             }
-        }        public bool AddLink (long from, long to, long type)
+        }
+        public bool AddLink (long from, long to, long type)
         {
             try {
                 DB.Select (from);
