@@ -157,7 +157,7 @@ namespace MetaServer
             // to exactly one node.
             writeTo++;
 
-            // This is null when that node's EndAddObject returned null.
+            // This is null when that node's EndAddObject returned null or the call failed.
             return (long?)replicationTester.Data;
         }
 
@@ -184,7 +184,7 @@ namespace MetaServer
                         finished_works++;
                         // This becomes true once any node answers true. It never goes back to
                         // false.
-                        if ((bool)w.Data)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
+                        if ((bool?)w.Data == true)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
                             response = true;
 
                     }
@@ -215,7 +215,7 @@ namespace MetaServer
                     if (w.hasReturned)
                     {
                         finished_works++;
-                        if ((bool)w.Data)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
+                        if ((bool?)w.Data == true)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
                             response = true;
 
                     }
@@ -258,7 +258,7 @@ namespace MetaServer
             while (workers.Any(w => !w.hasReturned))
             {
             }
-            return workers.Any(w => (bool)w.Data);
+            return workers.Any(w => (bool?)w.Data == true);
         }
 
         /// <summary>
@@ -303,60 +303,115 @@ namespace MetaServer
         public object Data;
         /// <summary>
         /// This is volatile so the polling loops on the calling thread see the flag set on the WCF
-        /// callback thread. Every End method writes Data before setting the flag.
+        /// callback thread. Every End method writes Data before setting the flag; a call that
+        /// failed (a fault, a timeout, a node that is down) leaves Data null.
         /// </summary>
         public volatile bool hasReturned;
         public void EndSelect(IAsyncResult ar)
         {
-            Data = ((IDDMS)ar.AsyncState).EndSelect(ar);
+            try
+            {
+                Data = ((IDDMS)ar.AsyncState).EndSelect(ar);
+            }
+            catch (Exception)
+            {
+            }
             hasReturned = true;
         }
 
         public void EndSelectByType(IAsyncResult ar)
         {
-            Data = ((IDDMS)ar.AsyncState).EndSelectByType(ar);
+            try
+            {
+                Data = ((IDDMS)ar.AsyncState).EndSelectByType(ar);
+            }
+            catch (Exception)
+            {
+            }
             hasReturned = true;
         }
 
         public void EndSelectByValue(IAsyncResult ar)
         {
-            Data = ((IDDMS)ar.AsyncState).EndSelectByValue(ar);
+            try
+            {
+                Data = ((IDDMS)ar.AsyncState).EndSelectByValue(ar);
+            }
+            catch (Exception)
+            {
+            }
             hasReturned = true;
         }
 
         public void EndAddObject(IAsyncResult ar)
         {
-            Data = ((IDDMS)ar.AsyncState).EndAddObject(ar);
+            try
+            {
+                Data = ((IDDMS)ar.AsyncState).EndAddObject(ar);
+            }
+            catch (Exception)
+            {
+            }
             hasReturned = true;
         }
 
         public void EndDeleteObject(IAsyncResult ar)
         {
-            Data = ((IDDMS)ar.AsyncState).EndDeleteObject(ar);
+            try
+            {
+                Data = ((IDDMS)ar.AsyncState).EndDeleteObject(ar);
+            }
+            catch (Exception)
+            {
+            }
             hasReturned = true;
         }
 
         public void EndSet(IAsyncResult ar)
         {
-            Data = ((IDDMS)ar.AsyncState).EndSet(ar);
+            try
+            {
+                Data = ((IDDMS)ar.AsyncState).EndSet(ar);
+            }
+            catch (Exception)
+            {
+            }
             hasReturned = true;
         }
 
         public void EndAddLink(IAsyncResult ar)
         {
-            Data = ((IDDMS)ar.AsyncState).EndAddLink(ar);
+            try
+            {
+                Data = ((IDDMS)ar.AsyncState).EndAddLink(ar);
+            }
+            catch (Exception)
+            {
+            }
             hasReturned = true;
         }
 
         public void EndDeleteLink(IAsyncResult ar)
         {
-            Data = ((IDDMS)ar.AsyncState).EndDeleteLink(ar);
+            try
+            {
+                Data = ((IDDMS)ar.AsyncState).EndDeleteLink(ar);
+            }
+            catch (Exception)
+            {
+            }
             hasReturned = true;
         }
 
         public void EndSelectSourceObjectByLinkType(IAsyncResult ar)
         {
-            Data = ((IDDMS)ar.AsyncState).EndSelectSourceObjectByLinkType(ar);
+            try
+            {
+                Data = ((IDDMS)ar.AsyncState).EndSelectSourceObjectByLinkType(ar);
+            }
+            catch (Exception)
+            {
+            }
             hasReturned = true;
         }
     }
