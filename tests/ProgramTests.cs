@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -23,17 +24,17 @@ namespace Tests
 
     /// <summary>
     /// Hosts the node as NodeHostSample's Main does, for the tests of the "node" collection, which
-    /// run one at a time. The node's store goes to the working folder, so that is a new one; what
-    /// the node's finalizer writes at exit lands in the test project's folder, which git ignores.
+    /// run one at a time. The node's store goes to the working folder, so that is a new one.
     /// </summary>
     public class NodeHost : IDisposable
     {
+        readonly Node.DDMS node = new Node.DDMS();
         readonly ServiceHost serviceHost;
 
         public NodeHost()
         {
             Directory.SetCurrentDirectory(Folder.New());
-            serviceHost = new ServiceHost(typeof(Node.DDMS));
+            serviceHost = new ServiceHost(node);
             serviceHost.AddServiceEndpoint(typeof(DDMS.IDDMS), new BasicHttpBinding(), "http://localhost:54321/DDMS");
             serviceHost.Open();
         }
@@ -41,6 +42,7 @@ namespace Tests
         public void Dispose()
         {
             serviceHost.Close();
+            node.Dispose();
         }
     }
 
@@ -74,8 +76,25 @@ namespace Tests
 
             Assert.True(server.DeleteObject(b));
             Assert.False(server.DeleteObject(b));
+            Assert.False(server.Set(b, "delta"));
             Assert.Null(server.Select(b));
             Assert.Empty(server.SelectSourceObjectByLinkType(4));
+        }
+
+        [Fact]
+        public void MetaServerAnswersNothingWhenTheNodeIsDown()
+        {
+            MetaServer.MetaServer server = new MetaServer.MetaServer("localhost", 54322);
+
+            // A MetaServer that waits forever fails here instead of hanging the run.
+            Assert.True(Task.Run(() =>
+            {
+                Assert.Null(server.AddObject("x"));
+                Assert.Null(server.Select(1));
+                Assert.Empty(server.SelectByType("System.String"));
+                Assert.False(server.DeleteObject(1));
+                Assert.False(server.AddLink(1, 2, 3));
+            }).Wait(TimeSpan.FromSeconds(60)));
         }
 
         [Fact]

@@ -16,7 +16,14 @@ namespace Node
         }
         ~DDMS ()
         {
+            DB?.Dispose ();
+        }
+        // Main calls this once the service host is closed, so the store is saved then and not left
+        // to the finalizer.
+        public void Dispose ()
+        {
             DB.Dispose ();
+            GC.SuppressFinalize (this);
         }
         public JSONObject? Select (long ID)
         {
@@ -52,9 +59,13 @@ namespace Node
                 Console.WriteLine ("AddObject: {0}", data);
                 var newid = DB.AddObject (data);
                 Console.WriteLine (String.Format ("ID = {0}", newid));
-                var lo = DB.SelectJSON (data.GetType ().ToString ());
-                foreach (var o in lo)
-                    Console.WriteLine ("Object: {0}", o.Data);
+                try {
+                    var lo = DB.SelectJSON (data.GetType ().ToString ());
+                    foreach (var o in lo)
+                        Console.WriteLine ("Object: {0}", o.Data);
+                } catch {
+                    Console.WriteLine ("Failed: reading back {0}", newid);
+                }
                 return newid;
             } catch {
                 return null;
@@ -158,7 +169,8 @@ namespace NodeHostSample
         static void Main()
         {
             try {
-                System.ServiceModel.ServiceHost serviceHost = new ServiceHost(typeof(Node.DDMS));
+                Node.DDMS node = new Node.DDMS ();
+                System.ServiceModel.ServiceHost serviceHost = new ServiceHost(node);
                 serviceHost.AddServiceEndpoint (typeof(DDMS.IDDMS),
                     new BasicHttpBinding(),
                     "http://localhost:54321/DDMS");
@@ -168,6 +180,7 @@ namespace NodeHostSample
                 Console.ReadKey ();
 
                 serviceHost.Close ();
+                node.Dispose ();
             } catch {
                 Console.WriteLine ("Error!");
             }
