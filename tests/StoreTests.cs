@@ -114,6 +114,35 @@ namespace Tests
         }
 
         [Fact]
+        public void NullFieldsAreIndexedFoundAndDeleted()
+        {
+            QueryManager db = Open(true);
+            long a = db.AddObject(new Item { Size = 1 });
+            long b = db.AddObject(new Item { Name = "b", Size = 2 });
+
+            Assert.Equal(new[] { a, b }, db.Select(type).Select(o => o.ID));
+            Assert.Equal(new[] { a }, db.Select(type, "Name", null).Select(o => o.ID));
+            db.DeleteObject(a);
+            Assert.Equal(new[] { b }, db.Select(type).Select(o => o.ID));
+        }
+
+        [Fact]
+        public void SetToATypeOfAnotherAssemblyShowsInJsonAndSurvivesReopen()
+        {
+            QueryManager db = Open(true, 10);
+            long a = db.AddObject("text");
+            Assert.Equal("\"text\"", db.SelectJSON(a).Data);
+
+            db.Set(a, new Item { Name = "x", Size = 5 });
+            Assert.Equal("{\"Name\":\"x\",\"Size\":5}", db.SelectJSON(a).Data);
+            db.Dispose();
+
+            db = Open(false, 10);
+            Assert.Equal("x", Name(db.Select(a)));
+            Assert.Equal(new[] { a }, db.Select(type, "Size", 5).Select(o => o.ID));
+        }
+
+        [Fact]
         public void QueriesWithNoMatchAnswerEmptyLists()
         {
             QueryManager db = Open(true);

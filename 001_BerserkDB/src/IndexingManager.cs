@@ -123,8 +123,8 @@ public class IndexingManager
                // set here for Dispose to write the object again.
                InternalObject io = SysData.GetObject(ObyFields[type][name]);
                io.isChanged = true;
-               // A null field value throws here, because GetHashCode is called on it.
-               int hash = value.GetHashCode();
+               // A null field value goes to hash 0.
+               int hash = value?.GetHashCode() ?? 0;
                Dictionary<int, List<long>> data = (Dictionary<int, List<long>>)io.Data;
                if (!data.ContainsKey(hash))
                {
@@ -155,7 +155,7 @@ public class IndexingManager
                FieldInfo field = fields[i];
                string name = field.Name;
                object value = field.GetValue(o.Data);
-               int hash = value.GetHashCode();
+               int hash = value?.GetHashCode() ?? 0;
                Dictionary<int, List<long>> data = new Dictionary<int, List<long>>();
                List<long> L2 = new List<long>();
                L2.Add(o.ID);
@@ -189,7 +189,7 @@ public class IndexingManager
 
             InternalObject io = SysData.GetObject(ObyFields[type][name]);
             io.isChanged = true;
-            int hash = value.GetHashCode();
+            int hash = value?.GetHashCode() ?? 0;
             Dictionary<int, List<long>> data = (Dictionary<int, List<long>>)io.Data;
             // The hash bucket is left in the map even when it becomes empty. An empty list is
             // returned by later lookups, not null.
@@ -205,7 +205,7 @@ public class IndexingManager
     }
     /// <summary>
     /// Values are matched only by hash code, so unequal values that share a hash return each
-    /// other's IDs. A null value throws NullReferenceException, not KeyNotFoundException.
+    /// other's IDs. A null value finds the objects whose field is null.
     /// </summary>
     public List<long> GetIDbyField(string type, string field, object value)
     {
@@ -213,7 +213,7 @@ public class IndexingManager
         {
             InternalObject io = SysData.GetObject(ObyFields[type][field]);
             Dictionary<int, List<long>> data = (Dictionary<int, List<long>>)io.Data;
-            int hash = value.GetHashCode();
+            int hash = value?.GetHashCode() ?? 0;
             if (data.ContainsKey(hash))
             {
                 return data[hash];

@@ -227,9 +227,9 @@ tk+=x.Count;
         string GenerateFileName(string p)
         {
 
-            // Two pages made within the same clock tick get the same name, and FileMode.Create
-            // then overwrites the first page.
-            return p + DateTime.Now.GetHashCode().ToString()+".zip";
+            // A new Guid names each page, so two pages made within the same clock tick do not
+            // overwrite each other.
+            return p + Guid.NewGuid().ToString()+".zip";
         }
         void LoadMetaData()
         {

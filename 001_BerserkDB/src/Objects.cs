@@ -47,12 +47,11 @@ namespace BerserkDB
         
 public void UpdataProb(){
 AccessCount++;
-// Only the minute field is compared. For example, a load at minute 58 and a call at minute 2 give
-// a negative span.
-if(DateTime.Now.Minute!=LoadT.Minute){
-// AccessCount is a long, so this is integer division. For example, 7 accesses over 2 minutes give
-// 3, and with an old Prob of 1 the new Prob is 2.
-Prob=(AccessCount/(DateTime.Now.Minute-LoadT.Minute)+Prob)/2;
+// Whole clock minutes since the load. For example, a load at 9:58 and a call at 10:02 give 4.
+long minutes=DateTime.Now.Ticks/TimeSpan.TicksPerMinute-LoadT.Ticks/TimeSpan.TicksPerMinute;
+if(minutes!=0){
+// For example, 7 accesses over 2 minutes give 3.5, and with an old Prob of 1 the new Prob is 2.25.
+Prob=((double)AccessCount/minutes+Prob)/2;
 }
 }
         public InternalObject(object data)
@@ -91,8 +90,7 @@ Prob=(AccessCount/(DateTime.Now.Minute-LoadT.Minute)+Prob)/2;
 
     }
     /// <summary>
-    /// The payload is the SerializedData string, which is filled only when the object's page is
-    /// written.
+    /// The payload is the object's current Data as JSON, as its page stores it.
     /// </summary>
     [DataContract]
     public struct JSONObject
@@ -103,7 +101,7 @@ Prob=(AccessCount/(DateTime.Now.Minute-LoadT.Minute)+Prob)/2;
         public string Data;
         public JSONObject(InternalObject o)
         {
-            this.Data = o.SerializedData;
+            this.Data = JsonConvert.SerializeObject(o.Data);
             ID = o.ID;
         }
 

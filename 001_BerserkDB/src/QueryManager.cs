@@ -128,9 +128,10 @@ if (IndexEnabled)
             // The index entries were removed while Data still held the old values, so the new data
             // has to be set only after that.
             o.Data = data;
-            // ToString gives the same type name as FullName for common types, so the index and the
-            // page loader still agree on the type key.
-            o.dataType = data.GetType().ToString();
+            // The type name and assembly path are set as the constructor sets them, so the index and
+            // the page loader agree on the new type.
+            o.dataType = data.GetType().FullName;
+            o.assembly = data.GetType().Assembly.Location;
             OM.AddObject(o);
             if (IndexEnabled)
             {
