@@ -140,12 +140,13 @@ namespace NODBMS
                     object value = field.GetValue(o.Data);
                     string FieldName = field.Name;
                     InternalObject tmp = SysData.GetObject(ObyFields[type][FieldName]);
-                    // Buckets key on GetHashCode, so a null field value throws, and unequal values
+                    // Buckets key on GetHashCode, with 0 for a null field value, so unequal values
                     // with the same hash share a bucket.
-                    int hash = value.GetHashCode();
+                    int hash = value?.GetHashCode() ?? 0;
                     Dictionary<int, List<long>> data = (Dictionary<int, List<long>>)tmp.Data;
-                    // Bucket list is changed in place; the setter is not used, so isChanged is not
-                    // set here.
+                    // Bucket list is changed in place; the setter is not used, so isChanged is set
+                    // here for Dispose to rewrite the bucket object.
+                    tmp.isChanged = true;
                     if (!data.ContainsKey(hash))
                     {
                         List<long> FinalList = new List<long>();
@@ -171,7 +172,7 @@ namespace NODBMS
 
                     string FieldName = field.Name;
                     object value = field.GetValue(o.Data);
-                    int hash = value.GetHashCode();
+                    int hash = value?.GetHashCode() ?? 0;
 
                     Dictionary<int, List<long>> data = new Dictionary<int, List<long>>();
                     List<long> tmp = new List<long>();
@@ -203,7 +204,8 @@ namespace NODBMS
                 object value = field.GetValue(o.Data);
                 string FieldName = field.Name;
                 InternalObject tmp = SysData.GetObject(ObyFields[type][FieldName]);
-                int hash = value.GetHashCode();
+                tmp.isChanged = true;
+                int hash = value?.GetHashCode() ?? 0;
                 Dictionary<int, List<long>> data = (Dictionary<int, List<long>>)tmp.Data;
                     // Throws KeyNotFoundException when no bucket exists for this hash.
                     data[hash].Remove(o.ID);
@@ -234,7 +236,7 @@ namespace NODBMS
             {
                 InternalObject tmp = SysData.GetObject(ObyFields[type][field]);
                 Dictionary<int, List<long>> data = (Dictionary<int, List<long>>)tmp.Data;
-                int hash = value.GetHashCode();
+                int hash = value?.GetHashCode() ?? 0;
 
                 if (data.ContainsKey(hash))
                 {

@@ -42,15 +42,16 @@ namespace NODBMS
             }
         }
         /// <summary>
-        /// Uses only the minute field, so the elapsed value can be negative or wrong across an hour
-        /// boundary; integer division truncates, e.g. 7 accesses over 2 minutes gives 3.
+        /// Uses the whole clock minutes since the load, e.g. 9:58 to 10:02 is 4; 7 accesses over 2
+        /// minutes give 3.5.
         /// </summary>
         public void UpdataProb()
         {
             AccessCount++;
-            if (DateTime.Now.Minute != LoadT.Minute)
+            long minutes = DateTime.Now.Ticks / TimeSpan.TicksPerMinute - LoadT.Ticks / TimeSpan.TicksPerMinute;
+            if (minutes != 0)
             {
-                Prob = (AccessCount / (DateTime.Now.Minute - LoadT.Minute) + Prob)/2;
+                Prob = ((double)AccessCount / minutes + Prob)/2;
             }
         }
         public InternalObject(object data)
@@ -65,8 +66,8 @@ namespace NODBMS
             LoadT = DateTime.Now;
             Prob = 0;
             SerializedData = "";
-            // Full name is later passed to Type.GetType, which resolves it only for types it can
-            // find from that name.
+            // Page.LoadPageData later finds the type from this full name, through Type.GetType or
+            // the assemblies already loaded.
             dataType = data.GetType().FullName;
         }
         public InternalObject()
@@ -98,8 +99,7 @@ namespace NODBMS
         public Object Data;   
     }
     /// <summary>
-    /// JSON variant returns SerializedData, which is empty until the object has been written to a
-    /// page.
+    /// JSON variant returns the current Data as JSON, as its page stores it.
     /// </summary>
     [DataContract]
     public struct JSONObject
@@ -109,7 +109,7 @@ namespace NODBMS
 
         public JSONObject(InternalObject o)
         {
-            this.Data = o.SerializedData;
+            this.Data = Newtonsoft.Json.JsonConvert.SerializeObject(o.Data);
             this.ID = o.ID;
         }
         [DataMember]

@@ -68,6 +68,16 @@ namespace NODBMS
         }
         public void Dispose()
         {
+            // Loaded, changed objects that are already in a page are rewritten, and the old copy is
+            // marked dead, as FreeSomeMemory does.
+            foreach (OHandler h in MetaData1.Values)
+            {
+                if (h.isLoaded && h.o.isChanged && MetaData2.ContainsKey(h.pkey))
+                {
+                    MetaData2[h.pkey].Dead.Add(h.o.ID);
+                    WriteBuffer.Add(h.o);
+                }
+            }
             Commit();
             SaveMetaData();
         }
@@ -138,8 +148,8 @@ namespace NODBMS
             
         }
         /// <summary>
-        /// Removes the object's whole page entry from the table, so other live objects in that page
-        /// lose their page.
+        /// The page entry stays for the other live objects in it; the object goes into the page's
+        /// Dead list and leaves Prob, so FreeSomeMemory never picks it.
         /// </summary>
         public void DeleteObject(long o)
         {
@@ -150,7 +160,6 @@ namespace NODBMS
             {
              
                 MetaData2[temppkey].Delete(tmp.o);
-                MetaData2.Remove(temppkey);
                
                 
             }
@@ -158,7 +167,8 @@ namespace NODBMS
             {
                 WriteBuffer.Remove(tmp.o);
             }
-           
+            foreach (List<InternalObject> Olist in Prob.Values)
+                Olist.Remove(tmp.o);
             MetaData1.Remove(o);
         }
         /// <summary>
@@ -305,11 +315,11 @@ namespace NODBMS
         }
 
         /// <summary>
-        /// Name comes from the clock hash, so two pages made close together can share a file name.
+        /// A new Guid names each page, so two pages made close together never share a file name.
         /// </summary>
         string GenerateFileName(string p)
         {
-            return p+DateTime.Now.GetHashCode().ToString()+".zip";
+            return p+Guid.NewGuid().ToString()+".zip";
         }
         void LoadMetaData()
         {

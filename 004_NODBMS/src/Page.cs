@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System;
 using System.IO;
 using System.IO.Packaging;
+using System.Linq;
 
 namespace NODBMS
 {
@@ -39,12 +40,11 @@ namespace NODBMS
         {
         }
         /// <summary>
-        /// Adjusts the average for one fewer object; the result also subtracts 1, and with one
-        /// object the divisor is zero.
+        /// Adjusts the average for one fewer object; with no object left it is 0.
         /// </summary>
         public void Delete(InternalObject o)
         {
-            this.Prob = ((this.Prob*Contain.Count-o.Prob)/(Contain.Count))-1;
+            this.Prob = Contain.Count > 1 ? (this.Prob*Contain.Count-o.Prob)/(Contain.Count-1) : 0;
             this.Contain.Remove(o.ID);
             this.Dead.Add(o.ID);
         }
@@ -107,9 +107,11 @@ namespace NODBMS
                 }
                 else
                 {
-                // Type.GetType returns null for names it cannot find, so Data is then deserialized
-                // untyped.
+                // Type.GetType finds a plain name only in mscorlib and NODBMS, so the assemblies
+                // already loaded are searched next.
                 Type t = System.Type.GetType(io.dataType);
+                if (t == null)
+                    t = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(io.dataType)).FirstOrDefault(x => x != null);
                 
                 // Assigning Data sets isChanged, so every loaded object counts as changed and gets
                 // rewritten on eviction.

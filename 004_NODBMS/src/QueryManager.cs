@@ -156,9 +156,8 @@ namespace NODBMS
             }
             OM.DeleteObject(ID);
             o.Data = data;
-            // ToString gives the full name here too, so dataType stays consistent with the
-            // constructor.
-            o.dataType = data.GetType().ToString();
+            // FullName, as the constructor sets it, so dataType stays consistent with it.
+            o.dataType = data.GetType().FullName;
             OM.AddObject(o);
             if (IndexEnabled)
             {
