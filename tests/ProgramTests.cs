@@ -82,19 +82,21 @@ namespace Tests
         }
 
         [Fact]
-        public void MetaServerAnswersNothingWhenTheNodeIsDown()
+        public async Task MetaServerAnswersNothingWhenTheNodeIsDown()
         {
             MetaServer.MetaServer server = new MetaServer.MetaServer("localhost", 54322);
 
-            // A MetaServer that waits forever fails here instead of hanging the run.
-            Assert.True(Task.Run(() =>
+            Task run = Task.Run(() =>
             {
                 Assert.Null(server.AddObject("x"));
                 Assert.Null(server.Select(1));
                 Assert.Empty(server.SelectByType("System.String"));
                 Assert.False(server.DeleteObject(1));
                 Assert.False(server.AddLink(1, 2, 3));
-            }).Wait(TimeSpan.FromSeconds(60)));
+            });
+            // A MetaServer that waits forever fails here instead of hanging the run.
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(60))));
+            await run;
         }
 
         [Fact]
