@@ -303,116 +303,69 @@ namespace MetaServer
         public object Data;
         /// <summary>
         /// This is volatile so the polling loops on the calling thread see the flag set on the WCF
-        /// callback thread. Every End method writes Data before setting the flag; a call that
-        /// failed (a fault, a timeout, a node that is down) leaves Data null.
+        /// callback thread. Every End method writes Data before setting the flag.
         /// </summary>
         public volatile bool hasReturned;
-        public void EndSelect(IAsyncResult ar)
+
+        /// <summary>
+        /// Keeps the node's answer, or leaves Data null when the call failed (a fault, a timeout,
+        /// a node that is down), and then sets hasReturned.
+        /// </summary>
+        void Answer(Func<object> end)
         {
             try
             {
-                Data = ((IDDMS)ar.AsyncState).EndSelect(ar);
+                Data = end();
             }
             catch (Exception)
             {
             }
             hasReturned = true;
+        }
+
+        public void EndSelect(IAsyncResult ar)
+        {
+            Answer(() => ((IDDMS)ar.AsyncState).EndSelect(ar));
         }
 
         public void EndSelectByType(IAsyncResult ar)
         {
-            try
-            {
-                Data = ((IDDMS)ar.AsyncState).EndSelectByType(ar);
-            }
-            catch (Exception)
-            {
-            }
-            hasReturned = true;
+            Answer(() => ((IDDMS)ar.AsyncState).EndSelectByType(ar));
         }
 
         public void EndSelectByValue(IAsyncResult ar)
         {
-            try
-            {
-                Data = ((IDDMS)ar.AsyncState).EndSelectByValue(ar);
-            }
-            catch (Exception)
-            {
-            }
-            hasReturned = true;
+            Answer(() => ((IDDMS)ar.AsyncState).EndSelectByValue(ar));
         }
 
         public void EndAddObject(IAsyncResult ar)
         {
-            try
-            {
-                Data = ((IDDMS)ar.AsyncState).EndAddObject(ar);
-            }
-            catch (Exception)
-            {
-            }
-            hasReturned = true;
+            Answer(() => ((IDDMS)ar.AsyncState).EndAddObject(ar));
         }
 
         public void EndDeleteObject(IAsyncResult ar)
         {
-            try
-            {
-                Data = ((IDDMS)ar.AsyncState).EndDeleteObject(ar);
-            }
-            catch (Exception)
-            {
-            }
-            hasReturned = true;
+            Answer(() => ((IDDMS)ar.AsyncState).EndDeleteObject(ar));
         }
 
         public void EndSet(IAsyncResult ar)
         {
-            try
-            {
-                Data = ((IDDMS)ar.AsyncState).EndSet(ar);
-            }
-            catch (Exception)
-            {
-            }
-            hasReturned = true;
+            Answer(() => ((IDDMS)ar.AsyncState).EndSet(ar));
         }
 
         public void EndAddLink(IAsyncResult ar)
         {
-            try
-            {
-                Data = ((IDDMS)ar.AsyncState).EndAddLink(ar);
-            }
-            catch (Exception)
-            {
-            }
-            hasReturned = true;
+            Answer(() => ((IDDMS)ar.AsyncState).EndAddLink(ar));
         }
 
         public void EndDeleteLink(IAsyncResult ar)
         {
-            try
-            {
-                Data = ((IDDMS)ar.AsyncState).EndDeleteLink(ar);
-            }
-            catch (Exception)
-            {
-            }
-            hasReturned = true;
+            Answer(() => ((IDDMS)ar.AsyncState).EndDeleteLink(ar));
         }
 
         public void EndSelectSourceObjectByLinkType(IAsyncResult ar)
         {
-            try
-            {
-                Data = ((IDDMS)ar.AsyncState).EndSelectSourceObjectByLinkType(ar);
-            }
-            catch (Exception)
-            {
-            }
-            hasReturned = true;
+            Answer(() => ((IDDMS)ar.AsyncState).EndSelectSourceObjectByLinkType(ar));
         }
     }
 }
