@@ -70,13 +70,13 @@ namespace BerserkDB
             StringBuilder sb = new StringBuilder();
             StringWriter w1 = new StringWriter(sb);
             JsonSerializer serializer = new JsonSerializer();
+            // Serialized before the package opens, so a failure leaves no open, locked page file.
+            serializer.Serialize(w1, iData);
             Package package = Package.Open(FileName, FileMode.Create);
             PackagePart part = package.CreatePart(new Uri("/page.txt", UriKind.Relative), "text/plain", CompressionOption.Normal);
             sw = new StreamWriter(part.GetStream());
 
 
-
-            serializer.Serialize(w1, iData);
 
             sw.WriteLine(sb.ToString());
             sw.Dispose();

@@ -69,13 +69,13 @@ namespace NODBMS
             var sw2 = new StringWriter(sb);
             var serializer = new JsonSerializer();
             Package package;
+            // Serialized before the package opens, so a failure leaves no open, locked page file.
+            serializer.Serialize(sw2, iData);
 
             package = Package.Open(FileName, FileMode.Create);
             Uri data = new Uri("/page.txt", UriKind.Relative);
             PackagePart part = package.CreatePart(data, "text/plain", CompressionOption.Normal);
             sw = new StreamWriter(part.GetStream());
-            serializer.Serialize(sw2, iData);
-            
             sw.WriteLine(sb.ToString());
             sw.Dispose();
             iData = null;

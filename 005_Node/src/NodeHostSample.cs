@@ -168,9 +168,10 @@ namespace NodeHostSample
     {
         static void Main()
         {
+            System.ServiceModel.ServiceHost serviceHost = null;
             try {
                 Node.DDMS node = new Node.DDMS ();
-                System.ServiceModel.ServiceHost serviceHost = new ServiceHost(node);
+                serviceHost = new ServiceHost(node);
                 serviceHost.AddServiceEndpoint (typeof(DDMS.IDDMS),
                     new BasicHttpBinding(),
                     "http://localhost:54321/DDMS");
@@ -181,8 +182,9 @@ namespace NodeHostSample
 
                 serviceHost.Close ();
                 node.Dispose ();
-            } catch {
-                Console.WriteLine ("Error!");
+            } catch (Exception e) {
+                Console.WriteLine ("Error! {0}", e.Message);
+                serviceHost?.Abort ();
             }
         }
     }
