@@ -51,12 +51,11 @@ public class IndexingManager
     void SaveIndex()
     {
 
-        StreamWriter sw = null;
         // FileMode.Create replaces any earlier index file, so every save writes the whole index
         // again.
         Package package = Package.Open(IndexPath, FileMode.Create);
         PackagePart part = package.CreatePart(new Uri("/Index.xip", UriKind.Relative), "text/plain", CompressionOption.SuperFast);
-        sw = new StreamWriter(part.GetStream());
+        StreamWriter sw = new StreamWriter(part.GetStream());
 
         Index Ind = new Index()
         {
@@ -73,10 +72,8 @@ public class IndexingManager
     void LoadIndex()
     {
         Package package = Package.Open(IndexPath);
-        PackagePart part = null;
-        JsonSerializer serializer = new JsonSerializer();
 
-        part = package.GetPart(new Uri("/Index.xip", UriKind.Relative));
+        PackagePart part = package.GetPart(new Uri("/Index.xip", UriKind.Relative));
 
         StreamReader sr = new StreamReader(part.GetStream());
         string data = sr.ReadToEnd();
@@ -84,7 +81,6 @@ public class IndexingManager
         Index helper = (Index)JsonConvert.DeserializeObject(data, typeof(Index));
 
         package.Close();
-        part = null;
         IDbyType = helper.IDbyType;
         ObyFields = helper.ObyFields;
         GC.Collect();
@@ -102,7 +98,6 @@ public class IndexingManager
        {
            List<long> LID = IDbyType[type];
            LID.Add(o.ID);
-           IDbyType[type] = LID;
 
        }
 
@@ -147,7 +142,7 @@ public class IndexingManager
        {
            // This branch runs once per type and creates one index object for each public field. A
            // type with no public fields adds an empty map.
-           Dictionary<string, long> Dictionary = new Dictionary<string, long>();
+           Dictionary<string, long> fieldIndexes = new Dictionary<string, long>();
 
            FieldInfo[] fields = o.Data.GetType().GetFields();
            for (int i = 0; i < fields.Length; i++)
@@ -161,14 +156,14 @@ public class IndexingManager
                L2.Add(o.ID);
                data.Add(hash, L2);
                InternalObject io = new InternalObject(data);
-               Dictionary.Add(name, io.ID);
+               fieldIndexes.Add(name, io.ID);
                SysData.AddObject(io);
                
                
 
                
            }
-           ObyFields.Add(type, Dictionary);
+           ObyFields.Add(type, fieldIndexes);
 
        }
     }

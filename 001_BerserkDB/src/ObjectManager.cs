@@ -106,15 +106,15 @@ namespace BerserkDB
                 WriteBuffer = new List<InternalObject>();
             }
         }
-        public void DeleteObject(long o)
+        public void DeleteObject(long ID)
         {
-            OHandler helper = MetaData1[o];
-            long index = helper.pkey;
-            if (MetaData2.ContainsKey(index))
+            OHandler helper = MetaData1[ID];
+            long pkey = helper.pkey;
+            if (MetaData2.ContainsKey(pkey))
             {
                 // The page entry stays for the other objects in it; the page's Dead list makes
                 // LoadPageData skip this one.
-                MetaData2[index].Delete(helper.o);
+                MetaData2[pkey].Delete(helper.o);
             }
             else
             {
@@ -123,7 +123,7 @@ namespace BerserkDB
             // A deleted object leaves Prob too, so FreeSomeMemory never picks it.
             foreach (List<InternalObject> lo in Prob.Values)
                 lo.Remove(helper.o);
-            MetaData1.Remove(o);
+            MetaData1.Remove(ID);
         }
         public InternalObject GetObject(long ID)
         {
@@ -162,7 +162,7 @@ namespace BerserkDB
                     }
                 }
                 // res stays null if the ID is not in the page, and this line then throws.
-                var data = res.Data;
+                _ = res.Data;
                 return res;
             }
 
@@ -170,21 +170,21 @@ namespace BerserkDB
         public void FreeSomeMemory()
         {
             Commit();
-            int tk = 0;
+            int loaded = 0;
             foreach(var x in Prob.Values)
-tk+=x.Count;
+loaded+=x.Count;
 
             // PQuote is the fraction of loaded objects to evict. For example, 200 loaded objects
             // with PQuote 0.25 evict 50.
-            int qc=(int)(tk*PQuote);
+            int toFree=(int)(loaded*PQuote);
             int count=0;
             List<long> ToDispose=new List<long>();
-            while (count < qc)
+            while (count < toFree)
             {
-                // Min throws if Prob becomes empty before qc objects are evicted.
+                // Min throws if Prob becomes empty before toFree objects are evicted.
                 double minprob=Prob.Keys.Min();
 
-                while (count < qc)
+                while (count < toFree)
                 {
                     if (Prob[minprob].Count == 0)
                     {
@@ -234,10 +234,8 @@ tk+=x.Count;
         void LoadMetaData()
         {
             Package package = Package.Open(MetaDataPath);
-            PackagePart part = null;
-            JsonSerializer serializer = new JsonSerializer();
 
-            part = package.GetPart(new Uri("/MetaData.ini", UriKind.Relative));
+            PackagePart part = package.GetPart(new Uri("/MetaData.ini", UriKind.Relative));
 
             StreamReader sr = new StreamReader(part.GetStream());
             string data = sr.ReadToEnd();
@@ -245,17 +243,15 @@ tk+=x.Count;
             MetaData helper = (MetaData)JsonConvert.DeserializeObject(data, typeof(MetaData));
 
             package.Close();
-            part = null;
             MetaData1 = helper.MetaData1;
             MetaData2 = helper.MetaData2;
             GC.Collect();
         }
         void SaveMetaData()
         {
-            StreamWriter sw = null;
             Package package = Package.Open(MetaDataPath, FileMode.Create);
             PackagePart part = package.CreatePart(new Uri("/MetaData.ini", UriKind.Relative), "text/plain", CompressionOption.SuperFast);
-            sw = new StreamWriter(part.GetStream());
+            StreamWriter sw = new StreamWriter(part.GetStream());
             MetaData helper = new MetaData()
             {
                 MetaData1 = this.MetaData1,

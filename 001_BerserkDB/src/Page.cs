@@ -63,10 +63,8 @@ namespace BerserkDB
                 // Data is marked JsonIgnore, so only this string form of the payload reaches the
                 // file.
                 o.SerializedData = JsonConvert.SerializeObject(o.Data);
-                iData[i] = o;
             }
 
-            StreamWriter sw = null;
             StringBuilder sb = new StringBuilder();
             StringWriter w1 = new StringWriter(sb);
             JsonSerializer serializer = new JsonSerializer();
@@ -74,13 +72,12 @@ namespace BerserkDB
             serializer.Serialize(w1, iData);
             Package package = Package.Open(FileName, FileMode.Create);
             PackagePart part = package.CreatePart(new Uri("/page.txt", UriKind.Relative), "text/plain", CompressionOption.Normal);
-            sw = new StreamWriter(part.GetStream());
+            StreamWriter sw = new StreamWriter(part.GetStream());
 
 
 
             sw.WriteLine(sb.ToString());
             sw.Dispose();
-            iData = null;
             package.Close();
 
             GC.Collect();
@@ -89,15 +86,13 @@ namespace BerserkDB
         }
         public List<InternalObject> LoadPageData()
         {
-            StreamReader sr = null;
             Package package = Package.Open(FileName);
-            PackagePart part = null;
 
 
-            part = package.GetPart(new Uri("/page.txt", UriKind.Relative));
+            PackagePart part = package.GetPart(new Uri("/page.txt", UriKind.Relative));
 
 
-            sr = new StreamReader(part.GetStream());
+            StreamReader sr = new StreamReader(part.GetStream());
             string data = sr.ReadToEnd();
             sr.Dispose();
             List<InternalObject> iData

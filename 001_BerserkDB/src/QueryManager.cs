@@ -10,12 +10,12 @@ namespace BerserkDB
         IndexingManager IM;
         bool IndexEnabled = false;
 
-        public QueryManager(int Oquote, string Opath, bool newdb, double OPquote, string Ipath, int iquote, string IMDpath, double IMDPqoute, bool isIndexEnabled)
+        public QueryManager(int Oquote, string Opath, bool newdb, double OPquote, string Ipath, int iquote, string IMDpath, double IMDPquote, bool isIndexEnabled)
         {
             IndexEnabled = isIndexEnabled;
             OM = new ObjectManager(Oquote, Opath, newdb, OPquote);
             if (isIndexEnabled)
-                IM = new IndexingManager(Ipath, iquote, IMDpath, newdb, IMDPqoute);
+                IM = new IndexingManager(Ipath, iquote, IMDpath, newdb, IMDPquote);
         }
 
         public void Dispose(){
