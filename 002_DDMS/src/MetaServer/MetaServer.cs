@@ -30,15 +30,15 @@ namespace MetaServer
 
         public JSONObject? Select(long ID)
         {
-            List<Worker> sayHelloWorker = new List<Worker>();
+            List<Worker> workers = new List<Worker>();
 
             for (int i = 0; i < nodes.Count; i++)
-                sayHelloWorker.Add(new Worker());
+                workers.Add(new Worker());
 
             // The node's own channel is passed as the async state. Worker casts it back to call
             // the matching End method on the same node.
             for (int i = 0; i < nodes.Count; i++)
-                nodes[i].BeginSelect(ID, sayHelloWorker[i].EndSelect, nodes[i]);
+                nodes[i].BeginSelect(ID, workers[i].EndSelect, nodes[i]);
 
             int finished_works = 0;
             JSONObject? response = null;
@@ -48,14 +48,14 @@ namespace MetaServer
             while (finished_works < nodes.Count)
             {
                 finished_works = 0;
-                foreach (Worker w in sayHelloWorker)
+                foreach (Worker w in workers)
                 {
                     if (w.hasReturned)
                     {
                         finished_works++;
                         // A null answer never replaces an earlier one. When several nodes return
                         // an object, the worker that comes last in list order wins.
-                        if (w.Data != null)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
+                        if (w.Data != null)             //se há retornos diferentes não vão ficar consistentes!!!
                             response = (JSONObject?)w.Data;
 
                     }
@@ -67,13 +67,13 @@ namespace MetaServer
 
         public List<JSONObject> SelectByType(string type)
         {
-            List<Worker> sayHelloWorker = new List<Worker>();
+            List<Worker> workers = new List<Worker>();
 
             for (int i = 0; i < nodes.Count; i++)
-                sayHelloWorker.Add(new Worker());
+                workers.Add(new Worker());
 
             for (int i = 0; i < nodes.Count; i++)
-                nodes[i].BeginSelectByType(type, sayHelloWorker[i].EndSelectByType, nodes[i]);
+                nodes[i].BeginSelectByType(type, workers[i].EndSelectByType, nodes[i]);
 
             int finished_works = 0;
             List<JSONObject> response = new List<JSONObject>();
@@ -81,7 +81,7 @@ namespace MetaServer
             while (finished_works < nodes.Count)
             {
                 finished_works = 0;
-                foreach (Worker w in sayHelloWorker)
+                foreach (Worker w in workers)
                 {
                     if (w.hasReturned)
                     {
@@ -93,9 +93,9 @@ namespace MetaServer
             // The lists are merged only after every worker has returned, so no Data is read while
             // its callback may still be writing it. Results are joined in node order, and
             // duplicates across nodes are kept.
-            foreach (Worker w in sayHelloWorker)
+            foreach (Worker w in workers)
             {
-                if (w.Data != null)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
+                if (w.Data != null)             //se há retornos diferentes não vão ficar consistentes!!!
                     response.AddRange((List<JSONObject>)w.Data);
             }
 
@@ -104,13 +104,13 @@ namespace MetaServer
 
         public List<JSONObject> SelectByValue(string type, string field, object value)
         {
-            List<Worker> sayHelloWorker = new List<Worker>();
+            List<Worker> workers = new List<Worker>();
 
             for (int i = 0; i < nodes.Count; i++)
-                sayHelloWorker.Add(new Worker());
+                workers.Add(new Worker());
 
             for (int i = 0; i < nodes.Count; i++)
-                nodes[i].BeginSelectByValue(type, field, value, sayHelloWorker[i].EndSelectByValue, nodes[i]);
+                nodes[i].BeginSelectByValue(type, field, value, workers[i].EndSelectByValue, nodes[i]);
 
             int finished_works = 0;
             List<JSONObject> response = new List<JSONObject>();
@@ -118,7 +118,7 @@ namespace MetaServer
             while (finished_works < nodes.Count)
             {
                 finished_works = 0;
-                foreach (Worker w in sayHelloWorker)
+                foreach (Worker w in workers)
                 {
                     if (w.hasReturned)
                     {
@@ -127,9 +127,9 @@ namespace MetaServer
                 }
             }
 
-            foreach (Worker w in sayHelloWorker)
+            foreach (Worker w in workers)
             {
-                if (w.Data != null)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
+                if (w.Data != null)             //se há retornos diferentes não vão ficar consistentes!!!
                     response.AddRange((List<JSONObject>)w.Data);
             }
 
@@ -138,7 +138,7 @@ namespace MetaServer
 
         public long? AddObject(object data)
         {
-            Worker replicationTester;
+            Worker worker;
 
             // writeTo cycles through the nodes. With 3 nodes, inserts go to 0, 1, 2, 0, and so on.
             // The reset runs before indexing because writeTo equals nodes.Count after the last
@@ -146,10 +146,10 @@ namespace MetaServer
             if (writeTo == nodes.Count)
                 writeTo = 0;
 
-            replicationTester = new Worker();
-            nodes[writeTo].BeginAddObject(data, replicationTester.EndAddObject, nodes[writeTo]);
+            worker = new Worker();
+            nodes[writeTo].BeginAddObject(data, worker.EndAddObject, nodes[writeTo]);
 
-            while(!replicationTester.hasReturned)
+            while(!worker.hasReturned)
             {
             }
 
@@ -158,18 +158,18 @@ namespace MetaServer
             writeTo++;
 
             // This is null when that node's EndAddObject returned null or the call failed.
-            return (long?)replicationTester.Data;
+            return (long?)worker.Data;
         }
 
         public bool DeleteObject(long ID)
         {
-            List<Worker> sayHelloWorker = new List<Worker>();
+            List<Worker> workers = new List<Worker>();
             
             for (int i = 0; i < nodes.Count; i++)
-                sayHelloWorker.Add(new Worker());
+                workers.Add(new Worker());
 
             for (int i = 0; i < nodes.Count; i++)
-                nodes[i].BeginDeleteObject(ID, sayHelloWorker[i].EndDeleteObject, nodes[i]);
+                nodes[i].BeginDeleteObject(ID, workers[i].EndDeleteObject, nodes[i]);
 
             int finished_works = 0;
             bool response = false;
@@ -177,14 +177,14 @@ namespace MetaServer
             while(finished_works < nodes.Count)
             {
                 finished_works = 0;
-                foreach (Worker w in sayHelloWorker)
+                foreach (Worker w in workers)
                 {
                     if (w.hasReturned)
                     {
                         finished_works++;
                         // This becomes true once any node answers true. It never goes back to
                         // false.
-                        if ((bool?)w.Data == true)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
+                        if ((bool?)w.Data == true)             //se há retornos diferentes não vão ficar consistentes!!!
                             response = true;
 
                     }
@@ -196,13 +196,13 @@ namespace MetaServer
 
         public bool Set(long ID, object data)
         {
-            List<Worker> sayHelloWorker = new List<Worker>();
+            List<Worker> workers = new List<Worker>();
 
             for (int i = 0; i < nodes.Count; i++)
-                sayHelloWorker.Add(new Worker());
+                workers.Add(new Worker());
 
             for (int i = 0; i < nodes.Count; i++)
-                nodes[i].BeginSet(ID, data, sayHelloWorker[i].EndSet, nodes[i]);
+                nodes[i].BeginSet(ID, data, workers[i].EndSet, nodes[i]);
 
             int finished_works = 0;
             bool response = false;
@@ -210,12 +210,12 @@ namespace MetaServer
             while (finished_works < nodes.Count)
             {
                 finished_works = 0;
-                foreach (Worker w in sayHelloWorker)
+                foreach (Worker w in workers)
                 {
                     if (w.hasReturned)
                     {
                         finished_works++;
-                        if ((bool?)w.Data == true)             //se h? retornos diferentes n?o v?o ficar consistentes!!!
+                        if ((bool?)w.Data == true)             //se há retornos diferentes não vão ficar consistentes!!!
                             response = true;
 
                     }
