@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System;
 using System.IO;
-using System.Dynamic;
 using System.Reflection;
 namespace NODBMS
 {
@@ -93,7 +92,6 @@ namespace NODBMS
 
             System.IO.Packaging.Package package;
             System.IO.Packaging.PackagePart part = null;
-            Newtonsoft.Json.JsonSerializer serializer = new Newtonsoft.Json.JsonSerializer();
             package = System.IO.Packaging.Package.Open(IndexPath);
             Uri data = new Uri("/Index.xip", UriKind.Relative);
             part = package.GetPart(data);
@@ -102,7 +100,6 @@ namespace NODBMS
             sr.Dispose();
             Index j =(Index) Newtonsoft.Json.JsonConvert.DeserializeObject(ReadString, typeof(Index));
             package.Close();
-            part = null;
             IDbyType = j.IDbyType;
             ObyFields = j.ObyFields;
             GC.Collect();
@@ -120,7 +117,6 @@ namespace NODBMS
 
                 List<long> tmp = IDbyType[type];
                 tmp.Add(o.ID);
-                IDbyType[type] = tmp;
             }
             else
             {

@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Packaging;
 using Newtonsoft.Json;
 using System.Linq;
-using System.Windows;
 namespace NODBMS
 {
     /// <summary>
@@ -122,15 +121,15 @@ namespace NODBMS
                 
                 // Drops the last four characters of MetaDataPath, assumed to be an extension, to
                 // form the page name prefix.
-                Page MetaDataFU = new Page(GenerateFileName(MetaDataPath.Substring(0, MetaDataPath.Length-4)), (WriteBuffer));
+                Page page = new Page(GenerateFileName(MetaDataPath.Substring(0, MetaDataPath.Length-4)), WriteBuffer);
                 // Key derives from hashes and is not unique by itself; it is incremented until
                 // free.
-                long fileKey = DateTime.Now.GetHashCode() * MetaDataFU.GetHashCode();
+                long fileKey = DateTime.Now.GetHashCode() * page.GetHashCode();
                 while(MetaData2.ContainsKey(fileKey))
                 {
                     fileKey++;
                 }
-                MetaData2.Add(fileKey, MetaDataFU);
+                MetaData2.Add(fileKey, page);
               
                 foreach(InternalObject o in WriteBuffer)
                 {
@@ -224,7 +223,7 @@ namespace NODBMS
                     }
                 }
                // Reading Data counts an access for the returned object.
-               object ttt= LSO.Data;
+               _ = LSO.Data;
                 return LSO;
             }
 
@@ -300,13 +299,12 @@ namespace NODBMS
             foreach (Int64 i in ObjToFree)
             {
                  
-                OHandler itemp = new OHandler
+                OHandler temp = new OHandler
                 {
                     isLoaded = false,
                     o = null,
                     pkey = MetaData1[i].pkey
                 };
-                OHandler temp = itemp;
                 MetaData1[i] = temp;
             }
             GC.Collect();
@@ -327,7 +325,6 @@ namespace NODBMS
             
             System.IO.Packaging.Package package;
             System.IO.Packaging.PackagePart part = null;
-            Newtonsoft.Json.JsonSerializer serializer = new Newtonsoft.Json.JsonSerializer();
             package = System.IO.Packaging.Package.Open(MetaDataPath);
             Uri data = new Uri("/MetaData.ini", UriKind.Relative);
             part = package.GetPart(data);
@@ -336,7 +333,6 @@ namespace NODBMS
             sr.Dispose();
             MetaData tm =(MetaData) Newtonsoft.Json.JsonConvert.DeserializeObject(ReadString,typeof(MetaData));
             package.Close();
-            part = null;
             MetaData1 = tm.MetaData1;
             MetaData2 = tm.MetaData2;
             GC.Collect();

@@ -62,7 +62,6 @@ namespace NODBMS
                 InternalObject t = iData[i];
                 t.UpdataProb();
                 t.SerializedData = Newtonsoft.Json.JsonConvert.SerializeObject(t.Data);
-                iData[i] = t;
             }
             StreamWriter sw = null;
             var sb = new System.Text.StringBuilder();
@@ -78,7 +77,6 @@ namespace NODBMS
             sw = new StreamWriter(part.GetStream());
             sw.WriteLine(sb.ToString());
             sw.Dispose();
-            iData = null;
             package.Close();
             GC.Collect();
         }
@@ -116,7 +114,6 @@ namespace NODBMS
                 // Assigning Data sets isChanged, so every loaded object counts as changed and gets
                 // rewritten on eviction.
                 io.Data = Newtonsoft.Json.JsonConvert.DeserializeObject(io.SerializedData, t);
-                ro[i] = io;
                 }
 
             }

@@ -14,12 +14,12 @@ namespace NODBMS
         /// <summary>
         /// Index uses its own metadata file and quotas; it is built only when indexing is on.
         /// </summary>
-        public QueryManager(int Oquote,string Opath,bool newdb,double OPquote,string Ipath,int iquote, string IMDpath, double IMDPqoute,bool isIndexEnabled) 
+        public QueryManager(int Oquote,string Opath,bool newdb,double OPquote,string Ipath,int iquote, string IMDpath, double IMDPquote,bool isIndexEnabled) 
         {
             IndexEnabled = isIndexEnabled;
             OM = new ObjectManager(Oquote,Opath,newdb,OPquote);
             if(isIndexEnabled)
-            IM = new IndexingManager(Ipath, iquote,IMDpath, newdb, IMDPqoute);
+            IM = new IndexingManager(Ipath, iquote,IMDpath, newdb, IMDPquote);
         }
         public void Dispose()
         {
@@ -35,11 +35,7 @@ namespace NODBMS
         }
         public ExternalObject Select(Int64 ID)
         {
-            InternalObject tmp;
-            tmp = OM.GetObject(ID);
-            ExternalObject temp = new ExternalObject(tmp);
-  
-            return temp;
+            return new ExternalObject(OM.GetObject(ID));
 
         }
         /// <summary>
@@ -51,11 +47,9 @@ namespace NODBMS
             List<Int64> ListofIDs = IM.GetIDbyType(type );
             if (ListofIDs == null)
                 return data;
-            Int64? currentObj;
             foreach (Int64 i in ListofIDs)
             {
-                currentObj = i;
-                data.Add(new ExternalObject(OM.GetObject((Int64)currentObj)));
+                data.Add(new ExternalObject(OM.GetObject(i)));
             }
 
             return data;
@@ -63,14 +57,12 @@ namespace NODBMS
         public List<ExternalObject> Select(string type, string field, object value)
         {
             List<ExternalObject> data = new List<ExternalObject>();
-            List<Int64> ListofIDs = ListofIDs = IM.GetIDbyField(type, field,value );
+            List<Int64> ListofIDs = IM.GetIDbyField(type, field,value );
             if (ListofIDs == null)
                 return data;
-            Int64? currentObj;
             foreach (Int64 i in ListofIDs)
             {
-                currentObj = i;
-                data.Add(new ExternalObject(OM.GetObject((Int64)currentObj)));
+                data.Add(new ExternalObject(OM.GetObject(i)));
             }
 
             return data;
@@ -78,11 +70,7 @@ namespace NODBMS
 
         public JSONObject SelectJSON(Int64 ID)
         {
-            InternalObject tmp;
-            tmp = OM.GetObject(ID);
-            JSONObject temp = new JSONObject(tmp);
-
-            return temp;
+            return new JSONObject(OM.GetObject(ID));
 
         }
         public List<JSONObject> SelectJSON(string type)
@@ -91,11 +79,9 @@ namespace NODBMS
             List<Int64> ListofIDs = IM.GetIDbyType(type);
             if (ListofIDs == null)
                 return data;
-            Int64? currentObj;
             foreach (Int64 i in ListofIDs)
             {
-                currentObj = i;
-                data.Add(new JSONObject(OM.GetObject((Int64)currentObj)));
+                data.Add(new JSONObject(OM.GetObject(i)));
             }
 
             return data;
@@ -103,14 +89,12 @@ namespace NODBMS
         public List<JSONObject> SelectJSON(string type, string field, object value)
         {
             List<JSONObject> data = new List<JSONObject>();
-            List<Int64> ListofIDs = ListofIDs = IM.GetIDbyField(type, field, value);
+            List<Int64> ListofIDs = IM.GetIDbyField(type, field, value);
             if (ListofIDs == null)
                 return data;
-            Int64? currentObj;
             foreach (Int64 i in ListofIDs)
             {
-                currentObj = i;
-                data.Add(new JSONObject(OM.GetObject((Int64)currentObj)));
+                data.Add(new JSONObject(OM.GetObject(i)));
             }
 
             return data;
