@@ -48,11 +48,11 @@ namespace BerserkDBTest
             QueryManager query2 = new QueryManager(1, "Output\\md.zip", false, 0.4, "Output\\index.zip", 50, "Output\\imd.zip", 0, true);
 
             //object selecting
-            MyClass dataaa = query2.Select(id).Data as MyClass,
-                dataaa2 = query2.Select(id2).Data as MyClass;
+            MyClass reread = query2.Select(id).Data as MyClass,
+                reread2 = query2.Select(id2).Data as MyClass;
 
-            Console.WriteLine("First reread object: {0}", dataaa.Name + ", " + dataaa.Data);
-            Console.WriteLine("Second reread object: {0}", dataaa2.Name + ", " + dataaa2.Data);
+            Console.WriteLine("First reread object: {0}", reread.Name + ", " + reread.Data);
+            Console.WriteLine("Second reread object: {0}", reread2.Name + ", " + reread2.Data);
         }
     }
 }
