@@ -9,7 +9,7 @@ namespace Node
     [ServiceBehavior (InstanceContextMode=InstanceContextMode.Single)]
     public class DDMS : IDDMS
     {
-        BerserkDB.QueryManager DB;
+        QueryManager DB;
         public DDMS ()
         {
             DB = new QueryManager(1,"Output\\md.zip",true,0.4,"Output\\index.zip",50,"Output\\imd.zip",0d,true);
@@ -58,7 +58,7 @@ namespace Node
             try {
                 Console.WriteLine ("AddObject: {0}", data);
                 var newid = DB.AddObject (data);
-                Console.WriteLine (String.Format ("ID = {0}", newid));
+                Console.WriteLine ("ID = {0}", newid);
                 try {
                     var lo = DB.SelectJSON (data.GetType ().ToString ());
                     foreach (var o in lo)
@@ -168,7 +168,7 @@ namespace NodeHostSample
     {
         static void Main()
         {
-            System.ServiceModel.ServiceHost serviceHost = null;
+            ServiceHost serviceHost = null;
             try {
                 Node.DDMS node = new Node.DDMS ();
                 serviceHost = new ServiceHost(node);
